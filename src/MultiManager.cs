@@ -71,17 +71,18 @@ namespace corelib
                 while (doingConnections)
                 {
                     int devCount;
+                    Manager mng;
                     lock (connectedDevices)
                     {
                         // A new Manager is built on every pass, so each successful pass adds one
                         // more device under the next free key.
-                        currentManager = new Manager(id);
-                        currentManager.setSettings(settings);
+                        mng = currentManager = new Manager(id);
+                        mng.setSettings(settings);
                     }
                     // Blocks this thread for up to the given number of attempts; a stop request is
                     // only noticed once this returns.
-                    currentManager.connect(null, attempts);
-                    if (currentManager.getStatus() == DataStructs.STATUS.CONNECTED)
+                    mng.connect(null, attempts);
+                    if (mng.getStatus() == DataStructs.STATUS.CONNECTED)
                     {
                         status = DataStructs.STATUS.CONNECTED;
                         // The key comes from the count read before the add, so ids stay contiguous
@@ -89,7 +90,7 @@ namespace corelib
                         devCount = connectedDevices.Count;
                         lock (connectedDevices)
                         {
-                            connectedDevices.Add("device" + devCount, currentManager);
+                            connectedDevices.Add("device" + devCount, mng);
                         }
                     }
                     // Dropped after each pass whether or not it connected; a connected instance

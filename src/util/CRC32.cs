@@ -12,7 +12,7 @@ namespace corelib.util
         /// <summary>
         /// Covers bytes from offset to the end of the array; an offset at or past the end gives 0.
         /// </summary>
-        public UInt32 ComputeChecksum(byte[] bytes, int offset)
+        public UInt32 ComputeChecksum(byte[] bytes, int offset = 0)
         {
             UInt32 crc = 0xffffffff;
             for (int i = offset; i < bytes.Length; ++i)

@@ -50,7 +50,13 @@ namespace corelib.util
             CMD_ABS_WARP_Z = 27,
             CMD_ABS_WARP_W = 28,
             CMD_ABS_CHROMA = 29,
-            
+            CMD_ABS_YAW = 30,
+            // First and last of the relative group 1..12 that resetLens walks.
+            CMD_REL_INTERSCREEN = CMD_SCREEN_CENTER_X,
+            CMD_REL_XRADIUS = CMD_WARP_W,
+            // The image sender's own switches; they never reach the device.
+            CMD_SET_3D = 100,
+            CMD_SET_2D = 101
         }
 
         public struct DEVICE
@@ -81,6 +87,10 @@ namespace corelib.util
             AUTO,
             ENABLED,
             DISABLED
+        }
+
+        public enum InternalVideoMode
+        {
         }
 
         public struct INTERNAL_SETTINGS
