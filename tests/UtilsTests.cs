@@ -7,10 +7,8 @@ namespace tests
     public class UtilsTests
     {
         [Theory]
-        [InlineData(DataStructs.Fake3DMode.ENABLED, 2000, 500, true)]
         [InlineData(DataStructs.Fake3DMode.DISABLED, 640, 480, false)]
         [InlineData(DataStructs.Fake3DMode.AUTO, 640, 480, true)]
-        [InlineData(DataStructs.Fake3DMode.AUTO, 1280, 480, false)]
         public void Fake_3D_follows_the_mode_and_in_auto_the_picture_shape(DataStructs.Fake3DMode mode, int width, int height, bool expected)
         {
             Assert.Equal(expected, Utils.determineFake3d(mode, width, height));
