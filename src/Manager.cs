@@ -39,6 +39,7 @@ namespace corelib
         private ImageProcessor imageProcessor;
         private SensorProcessor sensorProcessor;
         private static StringBuilder simpleLog;
+        private static readonly object logLock = new object();
         private int captureFrames;
         private STATUS status;
         private RESULT lastResult = new RESULT(RESULT.CODE.INFO, RESULT.SUBCODE.SUCCESS, null);
@@ -666,7 +667,7 @@ namespace corelib
             return getLastResult();
         }
 
-        public bool sendNextFrame(byte[] data, int width, int height, int extCompression = 1)
+        public bool sendNextFrame(byte[] data, int width, int height, int extCompression = -1)
         {
             captureFrames++;
             if (imageProcessor != null)
@@ -733,20 +734,26 @@ namespace corelib
         internal static void log(string msg)
         {
             // The log is dropped and restarted once it passes 5000 characters. It keeps only
-            // recent entries, and the list is not synchronized across threads.
-            if (simpleLog == null || simpleLog.Length > 5000)
+            // recent entries; logLock keeps threads that log at once from mixing their text.
+            lock (logLock)
             {
-                simpleLog = new StringBuilder();
-                log("LOG START");
+                if (simpleLog == null || simpleLog.Length > 5000)
+                {
+                    simpleLog = new StringBuilder();
+                    log("LOG START");
+                }
+                if (simpleLog != null) simpleLog.Append((msg + "\r\n"));
             }
-            if (simpleLog != null) simpleLog.Append((msg + "\r\n"));
         }
 
         public string getSimpleLog()
         {
-            if (simpleLog != null)
+            lock (logLock)
             {
-                return simpleLog.ToString();
+                if (simpleLog != null)
+                {
+                    return simpleLog.ToString();
+                }
             }
             return "n/a";
         }
@@ -882,11 +889,9 @@ namespace corelib
             {
                 strResult.Append(resultStr);
             }
-            if (runBatPro.HasExited)
-            {
-                return (runBatPro.ExitCode);
-            }
-            return -1;
+            int exitCode = runBatPro.HasExited ? runBatPro.ExitCode : -1;
+            runBatPro.Dispose();
+            return exitCode;
         }
 
         /// <summary>

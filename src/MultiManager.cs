@@ -18,8 +18,7 @@ namespace corelib
         private DataStructs.SETTINGS settings;
         private DataStructs.STATUS status;
         /// <summary>
-        /// Guarded by its own lock only while the connect thread is adding; the other methods read
-        /// it without locking.
+        /// Guarded by its own lock, as the connect thread adds to it while callers read it.
         /// </summary>
         private Dictionary<string, Manager> connectedDevices = new Dictionary<string, Manager>();
         /// <summary>
@@ -90,7 +89,10 @@ namespace corelib
                         devCount = connectedDevices.Count;
                         lock (connectedDevices)
                         {
-                            connectedDevices.Add("device" + devCount, mng);
+                            // A device that connects after disconnect() or startStreaming() is shut
+                            // like the pending attempt those end.
+                            if (doingConnections) connectedDevices.Add("device" + devCount, mng);
+                            else mng.disconnect();
                         }
                     }
                     // Dropped after each pass whether or not it connected; a connected instance
@@ -110,15 +112,18 @@ namespace corelib
         {
             status = DataStructs.STATUS.DISCONNECTING;
             doingConnections = false;
-            foreach(var mng in connectedDevices.Values)
+            lock (connectedDevices)
             {
-                mng.disconnect();
+                foreach(var mng in connectedDevices.Values)
+                {
+                    mng.disconnect();
+                }
+                // After clearing, every per-device call falls back to the default results until
+                // connect() runs again.
+                connectedDevices.Clear();
+                if (currentManager != null) currentManager.disconnect();
+                currentManager = null;
             }
-            // After clearing, every per-device call falls back to the default results until
-            // connect() runs again.
-            connectedDevices.Clear();
-            if (currentManager != null) currentManager.disconnect();
-            currentManager = null;
             status = DataStructs.STATUS.DISCONNECTED;
         }
 
@@ -132,9 +137,12 @@ namespace corelib
 
         public string[] getConnectedDeviceIds()
         {
-            string[] deviceIds = new string[connectedDevices.Count];
-            connectedDevices.Keys.CopyTo(deviceIds, 0);
-            return deviceIds;
+            lock (connectedDevices)
+            {
+                string[] deviceIds = new string[connectedDevices.Count];
+                connectedDevices.Keys.CopyTo(deviceIds, 0);
+                return deviceIds;
+            }
         }
         #endregion
 
@@ -149,17 +157,20 @@ namespace corelib
             lock (connectedDevices)
             {
                 if (currentManager != null) currentManager.disconnect();
-            }
-            foreach (var mng in connectedDevices.Values)
-            {
-                mng.startStreaming();
+                foreach (var mng in connectedDevices.Values)
+                {
+                    mng.startStreaming();
+                }
             }
             status = DataStructs.STATUS.STREAMING;
         }
 
         private Manager getManager(string deviceId)
         {
-            if (connectedDevices.ContainsKey(deviceId)) return connectedDevices[deviceId];
+            lock (connectedDevices)
+            {
+                if (connectedDevices.ContainsKey(deviceId)) return connectedDevices[deviceId];
+            }
             return null;
         }
         #endregion
@@ -200,7 +211,7 @@ namespace corelib
             return mng != null && mng.isReadyForFrame();
         }
 
-        public bool sendNextFrame(string deviceId, byte[] data, int width, int height, int compression = 1)
+        public bool sendNextFrame(string deviceId, byte[] data, int width, int height, int compression = -1)
         {
             var mng = getManager(deviceId);
             return mng != null && mng.sendNextFrame(data, width, height, compression);
@@ -235,9 +246,12 @@ namespace corelib
         /// </summary>
         public void resetView(int width, int height, DataStructs.Fake3DMode fake3DMode)
         {
-            foreach (var mng in connectedDevices.Values)
+            lock (connectedDevices)
             {
-                mng.resetView(width, height, fake3DMode);
+                foreach (var mng in connectedDevices.Values)
+                {
+                    mng.resetView(width, height, fake3DMode);
+                }
             }
         }
         #endregion

@@ -145,12 +145,14 @@ namespace tests
             using (MemoryStream png = new MemoryStream())
             {
                 picture.Save(png, ImageFormat.Png);
+                byte[] grey = Enumerable.Range(0, 320 * 240 * 4).Select(i => (byte) (i % 4 == 3 ? 255 : 144)).ToArray();
                 Manager manager = Stream(phone);
                 Func<bool>[] forms =
                 {
                     () => manager.sendNextFrame(new byte[320 * 240 * 4], 320, 240, 80),
                     () => manager.sendNextFrame(picture),
-                    () => manager.sendNextFrame(png.ToArray())
+                    () => manager.sendNextFrame(png.ToArray()),
+                    () => manager.sendNextFrame(grey, 320, 240)
                 };
                 for (int i = 0; i < forms.Length; i++)
                 {
@@ -159,6 +161,8 @@ namespace tests
                     Peer.WaitFor(() => phone.FrameCount == i + 1);
                     Assert.Equal(new Size(800, 480), phone.LastFrame.Size);
                 }
+                // Raw pixels with no compression given use the stored one, not 1% of the quality.
+                Assert.InRange(phone.LastFrame.GetPixel(400, 240).G, 140, 148);
                 manager.disconnect();
             }
         }
@@ -229,6 +233,8 @@ namespace tests
                 Assert.Equal(-160, sensors.yaw);
                 Assert.Equal(1.5f, sensors.roll);
                 Assert.Equal(0.7f, sensors.motionLevel);
+                // The default sensor scale keeps the motion a caller scales with it.
+                Assert.Equal(-3, sensors.pitch * DataStructs.SETTINGS.defaultSettings().sensorScale.pitch);
                 manager.disconnect();
             }
         }
@@ -259,8 +265,8 @@ namespace tests
                 Manager manager = Stream(phone);
                 if (stopPacket) phone.Stop();
                 else phone.Dispose();
-                Peer.WaitFor(() => manager.getStatus() == STATUS.DISCONNECTED);
-                Assert.StartsWith(result, manager.getLastResult().ToString());
+                // fail() stores its result just after disconnect() has set DISCONNECTED.
+                Peer.WaitFor(() => manager.getStatus() == STATUS.DISCONNECTED && manager.getLastResult().ToString().StartsWith(result));
             }
         }
 

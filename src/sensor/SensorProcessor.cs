@@ -51,6 +51,7 @@ namespace corelib.sensor
             Manager.log("Sensor processor starting");
             this.connection = connection;
             active = true;
+            deliveryWatch.Start();
             worker = new Thread(listener);
             worker.Start();
 
@@ -173,11 +174,11 @@ namespace corelib.sensor
                
 
                     mng.setSensorData(values, offsets);
+                    deliveryFrames++;
 
                     if (deliveryWatch.ElapsedMilliseconds > 3000)
                     {
-                        // Seconds are integer-divided, so 3.9 s counts as 3 s; the watch is not
-                        // started in the shown code, and deliveryFrames is never incremented.
+                        // Seconds are integer-divided, so 3.9 s counts as 3 s.
                         deliveryFrameRate = (int)(deliveryFrames / (deliveryWatch.ElapsedMilliseconds / 1000));
                         deliveryFrames = 0;
                         deliveryWatch.Reset();

@@ -229,9 +229,8 @@ namespace corelib.util
                 settings.videoFormat = VideoFormat.MJPEG;
                 settings.internalSettings = new INTERNAL_SETTINGS();
                 settings.sensorFormat = SensorFormat.NORMAL;
-                // A plain new SENSORS has every field 0, unlike SENSORS.init(), which sets the
-                // axes to 1.
-                settings.sensorScale = new SENSORS();
+                // SENSORS.init() sets the axes to 1, so the default scale leaves values unchanged.
+                settings.sensorScale = SENSORS.init();
                 settings.device = new DEVICE();
                 return settings;
             }
