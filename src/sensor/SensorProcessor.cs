@@ -91,9 +91,9 @@ namespace corelib.sensor
         private void listener()
         {
             byte[] data = new byte[31];
-            int[] offsets = new int[6];
+            int[] speeds = new int[6];
             float[] values = new float[6];
-            float[] vels = new float[3];
+            float[] angles = new float[3];
 
 
             while (active)
@@ -126,23 +126,23 @@ namespace corelib.sensor
 
                     // Three floats start at byte offsets 13, 17 and 21, four bytes each, in
                     // machine byte order.
-                    vels[0] = BitConverter.ToSingle(data, 13);
-                    vels[1] = BitConverter.ToSingle(data, 17);
-                    vels[2] = BitConverter.ToSingle(data, 21);
+                    angles[0] = BitConverter.ToSingle(data, 13);
+                    angles[1] = BitConverter.ToSingle(data, 17);
+                    angles[2] = BitConverter.ToSingle(data, 21);
 
                     if(sensorIndexes[3] < 3)
-                        values[sensorIndexes[3]+ 3] = vels[0];
+                        values[sensorIndexes[3]+ 3] = angles[0];
                     if (sensorIndexes[4] < 3)
-                        values[sensorIndexes[4] + 3] = vels[1];
+                        values[sensorIndexes[4] + 3] = angles[1];
                     if (sensorIndexes[5] < 3)
-                        values[sensorIndexes[5] + 3 ] = vels[2];
+                        values[sensorIndexes[5] + 3 ] = angles[2];
 
 
 
                     // Read as signed bytes, so 0xFF gives -1 rather than 255.
-                    offsets[3] = (sbyte)data[28];
-                    offsets[4] = (sbyte)data[29];
-                    offsets[5] = (sbyte)data[30];
+                    speeds[3] = (sbyte)data[28];
+                    speeds[4] = (sbyte)data[29];
+                    speeds[5] = (sbyte)data[30];
                     if (resetValues)
                     {
                         centeredValues[0] = values[0];
@@ -151,12 +151,12 @@ namespace corelib.sensor
                         centeredValues[3] = values[3];
                         centeredValues[4] = values[4];
                         centeredValues[5] = values[5];
-                        offsets[0] = 0;
-                        offsets[1] = 0;
-                        offsets[2] = 0;
-                        offsets[3] = 0;
-                        offsets[4] = 0;
-                        offsets[5] = 0;
+                        speeds[0] = 0;
+                        speeds[1] = 0;
+                        speeds[2] = 0;
+                        speeds[3] = 0;
+                        speeds[4] = 0;
+                        speeds[5] = 0;
                         resetValues = false;
                     }
                     // Example: a centre of 10 and a reading of 25 report 15.
@@ -173,7 +173,7 @@ namespace corelib.sensor
 
                
 
-                    mng.setSensorData(values, offsets);
+                    mng.setSensorData(values, speeds);
                     deliveryFrames++;
 
                     if (deliveryWatch.ElapsedMilliseconds > 3000)
