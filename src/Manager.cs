@@ -199,7 +199,6 @@ namespace corelib
                     setLastResult(new RESULT(RESULT.CODE.INFO, RESULT.SUBCODE.ERR_GEN,
                         "Invalid state, should be IDLE (but is " + getStatus() + ")"));
             }
-            RESULT ret = new RESULT(RESULT.CODE.INFO, RESULT.SUBCODE.SUCCESS, null);
 
             // connect runs on its own thread. The 200 ms sleep gives it time to publish an early
             // progress code such as "C1" or "C2", so the returned result usually reflects a
@@ -878,8 +877,7 @@ namespace corelib
                 // buffer can block until the 6 s timeout.
                 runBatPro.WaitForExit(6000);
 
-                StreamReader str = runBatPro.StandardOutput;
-                resultStr = str.ReadToEnd();
+                resultStr = runBatPro.StandardOutput.ReadToEnd();
             }
             catch (Exception e)
             {

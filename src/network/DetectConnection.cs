@@ -105,7 +105,7 @@ namespace corelib.network
             // Blocks until a datagram arrives, and overwrites receiveIP with the sender. Only the
             // first byte is used.
             byte[] dat = udpClient.Receive(ref receiveIP);
-            return (int) dat[0];
+            return dat[0];
         }
     }
 }

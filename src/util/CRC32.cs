@@ -18,7 +18,7 @@ namespace corelib.util
             for (int i = offset; i < bytes.Length; ++i)
             {
                 byte index = (byte)(((crc) & 0xff) ^ bytes[i]);
-                crc = (UInt32)((crc >> 8) ^ table[index]);
+                crc = (crc >> 8) ^ table[index];
             }
             // The start value of all ones and this final inversion are part of the standard CRC-32
             // definition.
@@ -48,7 +48,7 @@ namespace corelib.util
                 {
                     if ((temp & 1) == 1)
                     {
-                        temp = (UInt32)((temp >> 1) ^ polynomial);
+                        temp = (temp >> 1) ^ polynomial;
                     }
                     else
                     {
